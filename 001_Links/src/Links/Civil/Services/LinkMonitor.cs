@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Bridge = Autodesk.AutoCAD.ApplicationServices.Core;
 using Timer = System.Windows.Forms.Timer;
+using LinkState = Links.Core.LinkState;
 
 namespace Links.Civil.Services
 {
@@ -187,7 +188,7 @@ namespace Links.Civil.Services
             catch (Exception) { return true; } // доступа нет — читать всё равно
         }
 
-        public static List<SourceGroup> Refresh(Document doc, bool notify)
+        public static List<SourceGroup> Refresh(Document doc, bool feedback = false)
         {
             if (doc == null || doc.IsDisposed)
                 return null;
@@ -221,7 +222,7 @@ namespace Links.Civil.Services
                     g.Links.Add(new LinkEntry
                     {
                         Item = r,
-                        State = !g.Exists ? LinkState.NotFound : compared != null && compared.TryGetValue(r.Key, out var s) ? s : LinkState.Unknown
+                        State = !g.Exists ? LinkState.SourceMissing : compared != null && compared.TryGetValue(r.Key, out var s) ? s : LinkState.Unknown
                     });
                 groups.Add(g);
 
@@ -235,7 +236,7 @@ namespace Links.Civil.Services
             States[doc] = groups;
             // This is raised on every refresh, even when nothing differs.
             Changed?.Invoke(doc);
-            if (notify)
+            if (feedback)
                 NotifyNew(doc, groups);
             return groups;
         }
@@ -345,8 +346,8 @@ namespace Links.Civil.Services
                 // always stamps "missing", giving one notice until it returns.
                 string stamp = g.Exists ? File.GetLastWriteTimeUtc(g.Path).Ticks.ToString() : "missing";
                 string key = doc.Name + "|" + g.Path + "|" + stamp;
-                // Only NotFound, Changed and Missing produce a notice.
-                if (g.Worst != LinkState.Actual && g.Worst != LinkState.Unknown && !Notified.Contains(key))
+                // Only SourceMissing, Changed and Removed produce a notice.
+                if (g.Worst != LinkState.UpToDate && g.Worst != LinkState.Unknown && !Notified.Contains(key))
                 {
                     Notified.Add(key);
                     fresh.Add(Describe(g));
@@ -362,7 +363,7 @@ namespace Links.Civil.Services
             if (!g.Exists)
                 return name + ": файл не найден — укажите новое место («Сменить источник»)";
             var changed = g.Links.Where(l => l.State == LinkState.Changed).Select(l => CivilObjects.KindText(l.Item.Kind).ToLowerInvariant() + " «" + l.Item.Name + "»").ToList();
-            var missing = g.Links.Where(l => l.State == LinkState.Missing).Select(l => "«" + l.Item.Name + "»").ToList();
+            var missing = g.Links.Where(l => l.State == LinkState.Removed).Select(l => "«" + l.Item.Name + "»").ToList();
             var tail = new List<string>();
             if (changed.Count > 0)
                 tail.Add("изменено: " + string.Join(", ", changed));

@@ -15,24 +15,24 @@ namespace Links.Civil.Services
         public string Error;
 
         /// <summary>
-        /// NotFound and Unknown links do not count as needing an update.
+        /// SourceMissing and Unknown links do not count as needing an update.
         /// </summary>
-        public bool NeedsUpdate => Links.Any(l => l.State == LinkState.Changed || l.State == LinkState.Missing);
+        public bool NeedsUpdate => Links.Any(l => l.State == LinkState.Changed || l.State == LinkState.Removed);
 
         /// <summary>
-        /// Priority is NotFound, then Changed, then Missing. A group with no links reports Actual.
+        /// Priority is SourceMissing, then Changed, then Removed. A group with no links reports UpToDate.
         /// </summary>
         public LinkState Worst
         {
             get
             {
                 if (!Exists)
-                    return LinkState.NotFound;
+                    return LinkState.SourceMissing;
                 if (Links.Any(l => l.State == LinkState.Changed))
                     return LinkState.Changed;
-                if (Links.Any(l => l.State == LinkState.Missing))
-                    return LinkState.Missing;
-                return Links.All(l => l.State == LinkState.Actual) ? LinkState.Actual : LinkState.Unknown;
+                if (Links.Any(l => l.State == LinkState.Removed))
+                    return LinkState.Removed;
+                return Links.All(l => l.State == LinkState.UpToDate) ? LinkState.UpToDate : LinkState.Unknown;
             }
         }
 

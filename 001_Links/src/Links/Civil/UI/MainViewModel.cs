@@ -181,10 +181,10 @@ namespace Links.Civil.UI
             var when = g.SavedBy != null ? $" · {g.SavedBy}, {g.SavedAt:dd.MM HH:mm}" : g.SavedAt.HasValue ? $" · {g.SavedAt:dd.MM HH:mm}" : "";
             // Any state other than the four known ones shows the check error if there is one,
             // otherwise "checking".
-            vm.StateText = worst == LinkState.Missing ? "Файл не найден — укажите новое место"
-                         : worst == LinkState.NotFound ? "Часть объектов удалена в исходнике" + when
+            vm.StateText = worst == LinkState.SourceMissing ? "Файл не найден — укажите новое место"
+                         : worst == LinkState.Removed ? "Часть объектов удалена в исходнике" + when
                          : worst == LinkState.Changed ? "Исходник изменён" + when
-                         : worst == LinkState.Same ? "Актуально" + when
+                         : worst == LinkState.UpToDate ? "Актуально" + when
                          : (g.Error != null ? "Не удалось проверить: " + g.Error : "Проверяется…");
             return vm;
         }
@@ -193,10 +193,10 @@ namespace Links.Civil.UI
         {
             switch (s)
             {
-                case LinkState.Same: return "актуально";
+                case LinkState.UpToDate: return "актуально";
                 case LinkState.Changed: return "изменён — обновите";
-                case LinkState.NotFound: return "нет в исходнике";
-                case LinkState.Missing: return "нет файла";
+                case LinkState.Removed: return "нет в исходнике";
+                case LinkState.SourceMissing: return "нет файла";
                 default: return "";
             }
         }
@@ -204,9 +204,9 @@ namespace Links.Civil.UI
         {
             switch (s)
             {
-                case LinkState.Same: return "ok";
+                case LinkState.UpToDate: return "ok";
                 case LinkState.Changed: return "warn";
-                case LinkState.NotFound: case LinkState.Missing: return "bad";
+                case LinkState.Removed: case LinkState.SourceMissing: return "bad";
                 default: return "unknown";
             }
         }
