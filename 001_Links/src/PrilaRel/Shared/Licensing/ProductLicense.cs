@@ -40,12 +40,9 @@ namespace PrilaRel.Shared.Licensing
         /// <summary>Почему продукт недоступен и где его активировать.</summary>
         public string DenyReason()
         {
-            switch (State)
-            {
-                case LicenseState.TrialExpired: return "Пробный период закончился. Введите ключ лицензии " + _where + ".";
-                case LicenseState.Invalid: return "Лицензия недействительна. Введите действующий ключ " + _where + ".";
-                default: return "Лицензия не активирована. Введите ключ или начните пробный период " + _where + ".";
-            }
+            return State == LicenseState.TrialExpired
+                ? "Пробный период закончился. Введите ключ лицензии " + _where + "."
+                : "Лицензия не активирована. Введите ключ или начните пробный период " + _where + ".";
         }
 
         public Task Activate(string key) { return Post(LicenseApi.ActivatePath, key); }
