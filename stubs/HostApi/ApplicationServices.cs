@@ -168,21 +168,14 @@ namespace Autodesk.AutoCAD.Runtime
     }
 
     [Flags]
-    public enum CommandFlags { Modal = 0, Transparent = 1, NoHistory = 0x40000 }
+    public enum CommandFlags { Modal = 0, NoHistory = 0x40000 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class CommandMethodAttribute : Attribute
     {
-        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags)
-        {
-            GroupName = groupName;
-            GlobalName = globalName;
-            Flags = flags;
-        }
+        public CommandMethodAttribute(string groupName, string globalName, CommandFlags flags) { GlobalName = globalName; }
 
-        public string GroupName { get; }
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 }
 
@@ -199,9 +192,8 @@ namespace Autodesk.AutoCAD.Windows
     {
         readonly List<System.Windows.UIElement> _visuals = new List<System.Windows.UIElement>();
 
-        public PaletteSet(string name, Guid id) { Name = name; }
+        public PaletteSet(string name, Guid id) { }
 
-        public string Name { get; }
         public PaletteSetStyles Style { get; set; }
         public System.Drawing.Size MinimumSize { get; set; }
         public System.Drawing.Size Size { get; set; }

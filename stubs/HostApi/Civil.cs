@@ -84,7 +84,7 @@ namespace Autodesk.Civil.DatabaseServices
 
 namespace Autodesk.Civil.DataShortcuts
 {
-    public enum DataShortcutEntityType { Surface, Alignment, Profile, PipeNetwork }
+    public enum DataShortcutEntityType { Surface, Alignment, Profile }
 
     /// <summary>
     /// A shortcut project is a folder under the working folder with a _Shortcuts folder; the

@@ -7,9 +7,9 @@ using HostStub;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead, ForWrite, ForNotify }
+    public enum OpenMode { ForRead, ForWrite }
 
-    public enum FileOpenMode { OpenForReadAndWriteNoShare, OpenForReadAndReadShare, OpenForReadAndWriteShare, OpenForReadAndAllShare }
+    public enum FileOpenMode { OpenForReadAndAllShare }
 
     public struct Handle
     {
@@ -20,10 +20,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public struct ObjectId : IEquatable<ObjectId>
     {
         internal DBObject Object;
-        public bool IsNull { get { return Object == null; } }
         public bool IsErased { get { return Object != null && Object.IsErased; } }
         public Handle Handle { get { return Object == null ? default(Handle) : Object.Handle; } }
-        public Database Database { get { return Object?.Database; } }
         public bool Equals(ObjectId other) { return ReferenceEquals(Object, other.Object); }
         public override bool Equals(object obj) { return obj is ObjectId o && Equals(o); }
         public override int GetHashCode() { return Object == null ? 0 : Object.GetHashCode(); }
@@ -40,7 +38,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 
-    public abstract class DBObject : IDisposable
+    public abstract class DBObject
     {
         internal Handle Handle;
         internal bool Erased, PendingErase;
@@ -55,8 +53,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (OpenedIn == null) Erased = true;
             else PendingErase = true;
         }
-
-        public void Dispose() { }
     }
 
     public abstract class Entity : DBObject { }
@@ -70,7 +66,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayers)
         {
-            if (id.IsNull || id.IsErased && !openErased) throw new InvalidOperationException("eWasErased " + id);
+            if (id.Object == null || id.IsErased && !openErased) throw new InvalidOperationException("eWasErased " + id);
             if (mode == OpenMode.ForWrite) { id.Object.OpenedIn = this; _opened.Add(id.Object); }
             return id.Object;
         }
