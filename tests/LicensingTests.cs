@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -57,6 +58,21 @@ namespace Links.Tests
                 });
             Assert.False(lic.CanUse);
             Assert.Equal(LicenseState.NotActivated, lic.State);
+        }
+
+        [Fact]
+        public async Task PanelReportsTheServersRefusal()
+        {
+            var statuses = new List<string>();
+            var panel = new LicensePanel(NewLicense(), "Лёгкие ссылки", statuses.Add, "") { Key = "AAAA-BBBB" };
+            using (var server = StubServer.Start(FreePort()))
+                await WithServer(server.Prefixes.First(), async () =>
+                {
+                    panel.ActivateCommand.Execute(null);
+                    for (int i = 0; i < 100 && statuses.Count < 2; i++) await Task.Delay(50);
+                });
+            Assert.Equal(LicenseErrors.Describe(LicenseErrors.KeyNotFound, null), statuses.Last());
+            Assert.False(panel.LicenseOk);
         }
 
         [Fact]
