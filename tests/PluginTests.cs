@@ -116,22 +116,21 @@ namespace Links.Tests
         [Fact]
         public void Link_CreatesSkipsDropsAndFails_AndKeepsTheAssociation()
         {
-            string dir = NewDir(), source = Dwg(dir, "s.dwg", Own);
-            var target = Open(Dwg(dir, "t.dwg", "<Surface name='EG' source='s.dwg' points='10'/>"));
+            string dir = NewDir(), source = Dwg(dir, "s.dwg", Own + "<Surface name='FG' points='20' minElevation='3' maxElevation='4'/>"
+                + "<Surface name='HG' points='30' minElevation='5' maxElevation='6'/><Alignment name='A2' length='50' startStation='0' endStation='50'/>");
+            var target = Open(Dwg(dir, "t.dwg", "<Surface name='EG' source='s.dwg' points='10' minElevation='1' maxElevation='2'/>"));
             DataShortcuts.AssociateShortcutProjectId(target.Database, "own project");
-            var items = SourceScanner.Scan(source).Where(i => i.Kind != LinkKind.Surface).ToList();
-            items.Add(SourceScanner.Scan(source).First(i => i.Name == "EG"));
-            items.Add(new CivilItem { Kind = LinkKind.Surface, Name = "Gone" });
+            var items = SourceScanner.Scan(source);
 
-            var r = ReferenceService.Link(target, source, items);
+            var r = ReferenceService.Link(target, source, items.Append(new CivilItem { Kind = LinkKind.Surface, Name = "Gone" }).ToList());
 
-            Assert.Equal(new[] { "Профиль «P1» (трасса «A1»)" }, r.Created);
+            Assert.Equal(new[] { "Поверхность «FG»", "Поверхность «HG»", "Трасса «A2»", "Профиль «P1» (трасса «A1»)" }, r.Created);
             Assert.Equal(new[] { "Поверхность «EG» — уже подключён" }, r.Skipped);
             Assert.StartsWith("Поверхность «Gone» — ", r.Failed.Single());
             Assert.Same(target, Application.DocumentManager.MdiActiveDocument);
             Assert.Equal("own project", DataShortcuts.GetAssociateShortcutProjectIdFromDrawing(target.Database));
-            Assert.Equal(new[] { "Surface EG", "Alignment A1", "Profile P1" }, Collect(target.Database, false)
-                .Where(i => i.IsReference && PathFinder.Same(i.Source, source)).Select(i => i.Kind + " " + i.Name));
+            Func<IEnumerable<CivilItem>, IEnumerable<string>> values = l => l.Select(i => i.Kind + " " + i.Name + " " + i.Print).OrderBy(v => v);
+            Assert.Equal(values(items), values(Collect(target.Database, true).Where(i => i.IsReference && PathFinder.Same(i.Source, source))));
         }
 
         [Fact]

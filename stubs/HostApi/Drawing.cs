@@ -92,10 +92,10 @@ namespace HostStub
             return o is Profile p ? o.Database.Objects.OfType<Alignment>().First(a => a.Profiles.Contains(p)).Name : null;
         }
 
-        /// <summary>The drawing's own object (source null) or its reference to source, by kind, parent and name.</summary>
+        /// <summary>The drawing's own object (source null) or its reference to source, by kind, parent (empty: none) and name.</summary>
         public static CivilEntity Find(Database db, DataShortcutEntityType type, string parent, string name, string source = null)
         {
-            return Live(db).FirstOrDefault(o => TypeOf(o) == type && o.Name == name && (parent == null || ParentName(o) == parent)
+            return Live(db).FirstOrDefault(o => TypeOf(o) == type && o.Name == name && (string.IsNullOrEmpty(parent) || ParentName(o) == parent)
                 && (source == null ? !o.IsReferenceObject : o.IsReferenceObject && SamePath(o.ReferenceSourcePath, source)));
         }
 
