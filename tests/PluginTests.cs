@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DataShortcuts;
 using HostStub;
 using Links.Civil;
@@ -119,7 +120,7 @@ namespace Links.Tests
             string dir = NewDir(), source = Dwg(dir, "s.dwg", Own + "<Surface name='FG' points='20' minElevation='3' maxElevation='4'/>"
                 + "<Surface name='HG' points='30' minElevation='5' maxElevation='6'/><Alignment name='A2' length='50' startStation='0' endStation='50'/>");
             var target = Open(Dwg(dir, "t.dwg", "<Surface name='EG' source='s.dwg' points='10' minElevation='1' maxElevation='2'/>"));
-            DataShortcuts.AssociateShortcutProjectId(target.Database, "own project");
+            CivilDocument.GetCivilDocument(target.Database).Settings.AssociateShortcutProjectId = "own project";
             var items = SourceScanner.Scan(source);
 
             var r = ReferenceService.Link(target, source, items.Append(new CivilItem { Kind = LinkKind.Surface, Name = "Gone" }).ToList());

@@ -208,11 +208,15 @@ namespace Autodesk.AutoCAD.Windows
     public sealed class StatusBar
     {
         public List<TrayItem> TrayItems { get; } = new List<TrayItem>();
+
+        /// <summary>Redraws the tray; here there is nothing to draw.</summary>
+        public void Update() { }
     }
 
     public sealed class TrayItem
     {
         public string ToolTipText { get; set; }
+        public System.Drawing.Icon Icon { get; set; }
         public bool Visible { get; set; }
         public event EventHandler MouseDown;
 

@@ -12,6 +12,7 @@ using Autodesk.Civil.DatabaseServices;
 using HostStub;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using CivilEntity = Autodesk.Civil.DatabaseServices.Entity;
+using Surface = Autodesk.Civil.DatabaseServices.Surface;
 
 namespace Autodesk.Civil.ApplicationServices
 {
@@ -21,10 +22,23 @@ namespace Autodesk.Civil.ApplicationServices
         CivilDocument(Database db) { _db = db; }
 
         public static CivilDocument GetCivilDocument(Database db) { return new CivilDocument(db); }
+        public Autodesk.Civil.Settings.SettingsRoot Settings { get { return new Autodesk.Civil.Settings.SettingsRoot(_db); } }
         public ObjectIdCollection GetSurfaceIds() { return Ids<Surface>(); }
         public ObjectIdCollection GetAlignmentIds() { return Ids<Alignment>(); }
 
         ObjectIdCollection Ids<T>() where T : DBObject { return Drawing.IdsOf(_db.Objects.OfType<T>()); }
+    }
+}
+
+namespace Autodesk.Civil.Settings
+{
+    /// <summary>The drawing's civil settings: here only its shortcut-project association (empty: none).</summary>
+    public sealed class SettingsRoot
+    {
+        readonly Database _db;
+        internal SettingsRoot(Database db) { _db = db; }
+
+        public string AssociateShortcutProjectId { get { return _db.ProjectId; } set { _db.ProjectId = value ?? ""; } }
     }
 }
 
@@ -38,7 +52,12 @@ namespace Autodesk.Civil.DatabaseServices
         public string Name { get; set; }
         public string Description { get; set; }
         public bool IsReferenceObject { get { return ReferenceSourcePath != null; } }
-        public string ReferenceSourcePath { get; internal set; }
+        internal string ReferenceSourcePath;
+
+        public DataShortcuts.DataShortcutKey GetReferenceInfo()
+        {
+            return IsReferenceObject ? new DataShortcuts.DataShortcutKey { SourceDrawing = ReferenceSourcePath } : null;
+        }
 
         internal double Value(string name)
         {
@@ -86,6 +105,12 @@ namespace Autodesk.Civil.DataShortcuts
 {
     public enum DataShortcutEntityType { Surface, Alignment, Profile }
 
+    /// <summary>What a data reference points at: here only its source drawing.</summary>
+    public sealed class DataShortcutKey
+    {
+        public string SourceDrawing { get; internal set; }
+    }
+
     /// <summary>
     /// A shortcut project is a folder under the working folder with a _Shortcuts folder; the
     /// published records sit in _Shortcuts/Shortcuts.xml. A project's id is its folder's full path.
@@ -110,8 +135,6 @@ namespace Autodesk.Civil.DataShortcuts
         }
 
         public static string GetAssociateShortcutProjectIdFromDrawing(Database db) { return db.ProjectId; }
-        public static void AssociateShortcutProjectId(Database db, string projectId) { db.ProjectId = projectId; }
-        public static void DisassociateShortcutProjectId(Database db) { db.ProjectId = ""; }
 
         /// <summary>Lists the active drawing's own surfaces, alignments and profiles.</summary>
         public static DataShortcutManager CreateDataShortcutManager(ref bool isValid)

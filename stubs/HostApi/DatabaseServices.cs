@@ -57,6 +57,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public abstract class Entity : DBObject { }
 
+    /// <summary>The host's own surface entity, beside the civil one of the same name.</summary>
+    public class Surface : Entity { }
+
     public class Transaction : IDisposable
     {
         readonly List<DBObject> _opened = new List<DBObject>();

@@ -16,6 +16,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.Civil.DatabaseServices;
 using Autodesk.Civil.DataShortcuts;
 using CivilEntity = Autodesk.Civil.DatabaseServices.Entity;
+using Surface = Autodesk.Civil.DatabaseServices.Surface;
 
 namespace HostStub
 {

@@ -1,9 +1,9 @@
 // Stands in for the host program's ribbon API (namespace Autodesk.Windows), which no package
 // registry serves. It declares only the members that PrilaRel.Shared.Ribbon.PrilaRelRibbon uses:
-// plain properties and lists with no behaviour, except ComponentManager.CreateRibbon, which plays
+// plain properties and collections with no behaviour, except ComponentManager.CreateRibbon, which plays
 // the host's part of creating the ribbon and announcing it through ItemInitialized.
 using System;
-using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -16,26 +16,28 @@ namespace Autodesk.Windows
         public static RibbonControl Ribbon { get; private set; }
 
         /// <summary>Raised by the host when it has created a ribbon item, the ribbon itself included.</summary>
-        public static event EventHandler ItemInitialized;
+        public static event EventHandler<RibbonItemEventArgs> ItemInitialized;
 
         /// <summary>Host side: creates the ribbon (once) and raises ItemInitialized.</summary>
         public static void CreateRibbon()
         {
             if (Ribbon == null) Ribbon = new RibbonControl();
-            ItemInitialized?.Invoke(Ribbon, EventArgs.Empty);
+            ItemInitialized?.Invoke(Ribbon, new RibbonItemEventArgs());
         }
     }
 
+    public class RibbonItemEventArgs : EventArgs { }
+
     public class RibbonControl
     {
-        public List<RibbonTab> Tabs { get; } = new List<RibbonTab>();
+        public ObservableCollection<RibbonTab> Tabs { get; } = new ObservableCollection<RibbonTab>();
     }
 
     public class RibbonTab
     {
         public string Id { get; set; }
         public string Title { get; set; }
-        public List<RibbonPanel> Panels { get; } = new List<RibbonPanel>();
+        public ObservableCollection<RibbonPanel> Panels { get; } = new ObservableCollection<RibbonPanel>();
     }
 
     public class RibbonPanel
@@ -46,8 +48,10 @@ namespace Autodesk.Windows
     public class RibbonPanelSource
     {
         public string Title { get; set; }
-        public List<RibbonItem> Items { get; } = new List<RibbonItem>();
+        public RibbonItemCollection Items { get; } = new RibbonItemCollection();
     }
+
+    public class RibbonItemCollection : ObservableCollection<RibbonItem> { }
 
     public enum RibbonItemSize
     {

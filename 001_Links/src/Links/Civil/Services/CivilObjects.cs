@@ -6,6 +6,7 @@ using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DatabaseServices;
 using Links.Core;
 using Entity = Autodesk.Civil.DatabaseServices.Entity;
+using Surface = Autodesk.Civil.DatabaseServices.Surface;
 
 namespace Links.Civil.Services
 {
@@ -45,7 +46,7 @@ namespace Links.Civil.Services
 
         static CivilItem Item(LinkKind kind, Entity e, string parent, bool prints, Func<string> print)
         {
-            string source = e.IsReferenceObject ? e.ReferenceSourcePath : null;
+            string source = e.IsReferenceObject ? e.GetReferenceInfo().SourceDrawing : null;
             return new CivilItem
             {
                 Kind = kind, Name = e.Name, Parent = parent, Description = e.Description, Id = e.ObjectId,

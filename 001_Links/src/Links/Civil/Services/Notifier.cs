@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.Windows;
 
@@ -14,9 +15,10 @@ namespace Links.Civil.Services
 
         public static void Init()
         {
-            _tray = new TrayItem { ToolTipText = LinksService.Title, Visible = true };
+            _tray = new TrayItem { ToolTipText = LinksService.Title, Icon = SystemIcons.Information, Visible = true };
             _tray.MouseDown += (s, e) => ShowPalette?.Invoke();
             Application.StatusBar.TrayItems.Add(_tray);
+            Application.StatusBar.Update();
         }
 
         /// <summary>Writes the lines on the drawing's command line and shows them in a bubble whose link opens the palette.</summary>

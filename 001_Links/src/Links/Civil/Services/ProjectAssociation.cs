@@ -1,5 +1,6 @@
 using System;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.Civil.ApplicationServices;
 using Autodesk.Civil.DataShortcuts;
 
 namespace Links.Civil.Services
@@ -23,10 +24,7 @@ namespace Links.Civil.Services
         public static void Restore(Document doc, string projectId)
         {
             using (doc.LockDocument())
-            {
-                if (string.IsNullOrEmpty(projectId)) DataShortcuts.DisassociateShortcutProjectId(doc.Database);
-                else DataShortcuts.AssociateShortcutProjectId(doc.Database, projectId);
-            }
+                CivilDocument.GetCivilDocument(doc.Database).Settings.AssociateShortcutProjectId = projectId ?? "";
         }
 
         sealed class Handle : IDisposable

@@ -38,7 +38,7 @@ namespace PrilaRel.Shared.Ribbon
                 Add(ComponentManager.Ribbon, section, buttons);
                 return;
             }
-            EventHandler wait = null;
+            EventHandler<RibbonItemEventArgs> wait = null;
             wait = (s, e) =>
             {
                 if (ComponentManager.Ribbon == null) return;
@@ -69,7 +69,7 @@ namespace PrilaRel.Shared.Ribbon
                     CommandHandler = new RelayCommand(() => Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(command, true, false, false)),
                     ToolTip = new RibbonToolTip { Title = s.ToolTipTitle, Content = s.ToolTip, ExpandedContent = s.ToolTipExpanded }
                 };
-                int at = panel.Source.Items.FindIndex(i => i.Id == s.Id);
+                int at = panel.Source.Items.IndexOf(panel.Source.Items.FirstOrDefault(i => i.Id == s.Id));
                 if (at < 0) panel.Source.Items.Add(button);
                 else panel.Source.Items[at] = button;
             }
