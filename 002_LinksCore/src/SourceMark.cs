@@ -79,6 +79,7 @@ namespace Links.Core
                         return (SourceMark)Serializer.Deserialize(xr);
                 }
                 catch (IOException) { Thread.Sleep(150); }
+                catch (UnauthorizedAccessException) { return null; }
                 catch (InvalidOperationException) { return null; }
             }
             return null;
