@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using Links.Core;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
-using Bridge = Autodesk.AutoCAD.ApplicationServices.Core;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Timer = System.Windows.Forms.Timer;
 using LinkState = Links.Core.LinkState;
 
@@ -24,7 +24,7 @@ namespace Links.Civil.Services
         /// Watcher events are read only this long after the last one for a file, because a single
         /// save raises several events and the file may still be locked.
         /// </summary>
-        static TimeSpan DebounceSeconds = TimeSpan.FromSeconds(3);
+        static TimeSpan Debounce = TimeSpan.FromSeconds(3);
         static int Ticks;
         static readonly Dictionary<string, SourceCache> Cache = new Dictionary<string, SourceCache>(StringComparer.OrdinalIgnoreCase);
         static readonly Dictionary<Document, List<SourceGroup>> States = new Dictionary<Document, List<SourceGroup>>();
@@ -59,7 +59,7 @@ namespace Links.Civil.Services
 
         public static void Init()
         {
-            DocumentCollection dm = Bridge.Application.DocumentManager;
+            DocumentCollection dm = Application.DocumentManager;
             // чертежи, уже открытые к этому заходу, событие открытия не встречали — учесть их тоже
             // и следить за их сессией сразу
             foreach (Document doc in dm)
@@ -131,7 +131,7 @@ namespace Links.Civil.Services
         {
             if (_busy)
                 return;
-            Document curr = Bridge.Application.DocumentManager.MdiActiveDocument;
+            Document curr = Application.DocumentManager.MdiActiveDocument;
             // Wait while a command runs in the active drawing. If reading CommandInProgress
             // throws, the tick goes ahead.
             try { if (curr != null && !string.IsNullOrEmpty(curr.CommandInProgress)) return; } catch (Exception) { }
@@ -321,7 +321,7 @@ namespace Links.Civil.Services
             if (string.IsNullOrEmpty(full))
                 return;
             // файл с суффиксом .prilarel относится к чертежу с тем же именем без суффикса
-            string name = full.EndsWith(".prilarel", StringComparison.OrdinalIgnoreCase) ? full.Substring(0, full.Length - ".prilarel".Length) : full;
+            string name = full.EndsWith(SourceMark.Extension, StringComparison.OrdinalIgnoreCase) ? full.Substring(0, full.Length - SourceMark.Extension.Length) : full;
             if (!name.EndsWith(".dwg", StringComparison.OrdinalIgnoreCase))
                 return;
             // Matching is on the exact text of the registered path, so a source written another
@@ -331,7 +331,7 @@ namespace Links.Civil.Services
                 {
                     // Each event pushes the due time forward, so reading happens 3 s after the
                     // last event.
-                    MarkSource(path, DebounceSeconds.TotalSeconds);
+                    MarkSource(path, Debounce.TotalSeconds);
                     return;
                 }
         }

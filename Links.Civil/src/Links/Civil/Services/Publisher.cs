@@ -5,7 +5,7 @@ using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Links.Core;
-using Bridge = Autodesk.AutoCAD.ApplicationServices.Core;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace Links.Civil.Services
 {
@@ -20,7 +20,7 @@ namespace Links.Civil.Services
 
         public static void Init()
         {
-            DocumentCollection dm = Bridge.Application.DocumentManager;
+            DocumentCollection dm = Application.DocumentManager;
             foreach (Document doc in dm)
                 doc.Database.SaveComplete += OnSaved;
             dm.DocumentCreated += (s, e) => e.Document.Database.SaveComplete += OnSaved;
