@@ -13,7 +13,7 @@ namespace Links.Civil
     {
         public void Initialize()
         {
-            var ed = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor;
+            var ed = Application.DocumentManager.MdiActiveDocument?.Editor;
             // The banner is best-effort, so a failure here must not stop the rest of loading.
             try
             {
@@ -90,12 +90,12 @@ namespace Links.Civil
         {
             var g = new DrawingGroup { Children = { new GeometryDrawing(Brushes.Transparent, null,
                 new RectangleGeometry(new System.Windows.Rect(0, 0, s, s))) } };
-            var line = new Pen(new SolidColorBrush(System.Windows.Media.Color.FromRgb(79, 143, 216)), s * 0.12)
+            var line = new Pen(new SolidColorBrush(Color.FromRgb(79, 143, 216)), s * 0.12)
             {
                 StartLineCap = PenLineCap.Round,
                 EndLineCap = PenLineCap.Round
             };
-            var line2 = new Pen(new SolidColorBrush(System.Windows.Media.Color.FromRgb(196, 83, 45)), s * 0.12)
+            var line2 = new Pen(new SolidColorBrush(Color.FromRgb(196, 83, 45)), s * 0.12)
             {
                 StartLineCap = PenLineCap.Round,
                 EndLineCap = PenLineCap.Round
@@ -133,14 +133,14 @@ namespace Links.Civil
         [Autodesk.AutoCAD.Runtime.CommandMethod("PRILAREL_LINKS", "LS_REFRESH", Autodesk.AutoCAD.Runtime.CommandFlags.NoHistory)]
         public void Refresh()
         {
-            LinkMonitor.Refresh(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument, feedback: false);
+            LinkMonitor.Refresh(Application.DocumentManager.MdiActiveDocument, feedback: false);
         }
         [Autodesk.AutoCAD.Runtime.CommandMethod("PRILAREL_LINKS", "LS_SYNC", Autodesk.AutoCAD.Runtime.CommandFlags.Modal)]
         public void Sync()
         {
             // UserException messages go to the command line, while other exceptions propagate.
-            try { LinkActions.Sync(Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument); }
-            catch (UserException ex) { Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + ex.Message); }
+            try { LinkActions.Sync(Application.DocumentManager.MdiActiveDocument); }
+            catch (UserException ex) { Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + ex.Message); }
         }
     }
 }

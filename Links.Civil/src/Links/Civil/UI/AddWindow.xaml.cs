@@ -23,7 +23,7 @@ namespace Links.Civil.UI
         public string Header { get; set; }
         public string Text { get; set; }
         public string Hint { get; set; }
-        public System.Windows.Thickness Indent { get; set; }
+        public Thickness Indent { get; set; }
         public bool IsEnabled { get; set; } = true;
         public bool IsChecked
         {
@@ -44,7 +44,7 @@ namespace Links.Civil.UI
     {
         readonly List<AddRow> _rows = new List<AddRow>();
 
-        internal AddWindow(string source, List<CivilItem> items, System.Collections.Generic.HashSet<string> linked)
+        internal AddWindow(string source, List<CivilItem> items, HashSet<string> linked)
         {
             InitializeComponent();
             FileName = Path.GetFileName(source);
@@ -54,16 +54,16 @@ namespace Links.Civil.UI
             // Only alignments are taken here. Profiles are listed under the alignment whose Name
             // equals their Parent, indented by 24, so a profile with no such alignment never
             // appears.
-            var trCount = items.Where(i => i.Kind == LinkKind.Alignment).ToList();
+            var alignments = items.Where(i => i.Kind == LinkKind.Alignment).ToList();
             if (surfaces.Count > 0)
             {
                 _rows.Add(new AddRow { IsHeader = true, Header = "Поверхности (" + surfaces.Count + ")" });
                 foreach (var s in surfaces) _rows.Add(Row(s, linked, 0));
             }
-            if (trCount.Count > 0)
+            if (alignments.Count > 0)
             {
-                _rows.Add(new AddRow { IsHeader = true, Header = "Трассы и профили (" + trCount.Count + ")" });
-                foreach (var a in trCount.OrderBy(i => i.Name))
+                _rows.Add(new AddRow { IsHeader = true, Header = "Трассы и профили (" + alignments.Count + ")" });
+                foreach (var a in alignments.OrderBy(i => i.Name))
                 {
                     _rows.Add(Row(a, linked, 0));
                     foreach (var p in items.Where(i => i.Kind == LinkKind.Profile && i.Parent == a.Name).OrderBy(i => i.Name))
@@ -78,7 +78,7 @@ namespace Links.Civil.UI
             Refresh();
         }
 
-        static AddRow Row(CivilItem i, System.Collections.Generic.HashSet<string> linked, double indent)
+        static AddRow Row(CivilItem i, HashSet<string> linked, double indent)
         {
             // Already-linked items are matched by Key, shown disabled and labelled as connected.
             bool isLinked = linked.Contains(i.Key);
@@ -86,7 +86,7 @@ namespace Links.Civil.UI
                 : i.Kind == LinkKind.Profile ? "профиль"
                 : !string.IsNullOrWhiteSpace(i.Description) ? i.Description : null;
             return new AddRow { Item = i, Text = i.Name, Hint = hint, IsEnabled = !isLinked,
-                Indent = new System.Windows.Thickness(4 + indent, 3, 0, 3) };
+                Indent = new Thickness(4 + indent, 3, 0, 3) };
         }
 
         public string FileName { get; }

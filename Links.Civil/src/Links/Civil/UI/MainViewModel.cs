@@ -230,7 +230,7 @@ namespace Links.Civil.UI
         {
             try { a(); }
             catch (UserException ex) { SetStatus(ex.Message, true); }
-            catch (PrilaRel.Shared.Licensing.LicenseException ex) { SetStatus(ex.Message, true); }
+            catch (LicenseException ex) { SetStatus(ex.Message, true); }
             catch (Exception ex) { SetStatus("Ошибка: " + ex.Message, true); }
         }
 

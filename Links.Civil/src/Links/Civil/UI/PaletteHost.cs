@@ -18,7 +18,7 @@ namespace Links.Civil.UI
         /// The GUID must stay fixed: AutoCAD stores a palette set's size and dock position under
         /// it.
         /// </summary>
-        private static readonly System.Guid PaletteGuid = new System.Guid("7C1D4E2A-5B3F-4A69-9E0D-3F6B2A8C51D7");
+        private static readonly Guid PaletteGuid = new Guid("7C1D4E2A-5B3F-4A69-9E0D-3F6B2A8C51D7");
         private static PaletteSet _set;
         private static MainPalette _view;
         private static MainViewModel _vm;
